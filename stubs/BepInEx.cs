@@ -203,3 +203,9 @@ namespace BepInEx.Configuration
         }
     }
 }
+
+namespace BepInEx.Bootstrap
+{
+    /// <summary>BepInEx's loader, which creates the plug-ins; only the namespace is named by the plug-in.</summary>
+    public static class Chainloader { }
+}
