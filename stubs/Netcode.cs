@@ -46,8 +46,6 @@ namespace Unity.Netcode
         public bool IsServer => LocalClientId == ServerClientId;
         public bool IsListening => Lobby.Contains(this);
         public CustomMessagingManager CustomMessagingManager { get; }
-
-        public void Shutdown() { Lobby.Remove(this); }
     }
 
     public class CustomMessagingManager
@@ -95,8 +93,7 @@ namespace Unity.Netcode
         {
             int size = Unsafe.SizeOf<T>();
             if (_length[0] + size > _buffer.Length) throw new OverflowException("Writing past the end of the buffer");
-            T copy = value;
-            MemoryMarshal.Write(_buffer.AsSpan(_length[0], size), in copy);
+            MemoryMarshal.Write(_buffer.AsSpan(_length[0], size), in value);
             _length[0] += size;
         }
 
