@@ -279,6 +279,7 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; }
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
+        public Vector2 anchoredPosition { get; set; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -303,6 +304,7 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public bool IsChildOf(Transform p) => this == p || (_parent != null && _parent.IsChildOf(p));
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
         public void SetAsLastSibling() { if (_parent != null) { _parent.children.Remove(this); _parent.children.Add(this); } }
 

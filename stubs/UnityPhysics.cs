@@ -154,7 +154,7 @@ namespace UnityEngine
         public bool GetBool(string name) => _values.TryGetValue(name, out float v) && v != 0f;
         public void SetFloat(string name, float value) { Set(name, AnimatorControllerParameterType.Float, value); }
         public float GetFloat(string name) => _values.TryGetValue(name, out float v) ? v : 0f;
-        public void CrossFadeInFixedTime(string state, float duration, int layer, float fixedTime) { _state = state; _stateStart = Time.time - fixedTime; }
+        public void CrossFadeInFixedTime(string state, float duration, int layer = -1, float fixedTime = 0f) { _state = state; _stateStart = Time.time - fixedTime; }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) =>
             new AnimatorStateInfo { state = _state, normalizedTime = (Time.time - _stateStart) * speed };
     }

@@ -1,0 +1,90 @@
+// Stand-in for the game's own types (the game can't be had here): the players, the round, the HUD,
+// the ship terminal, enemies and items, with only the members the plug-in calls. Each singleton
+// sets its Instance when its object wakes; a player's health really falls when damaged.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : MonoBehaviour
+    {
+        public Camera gameplayCamera;
+        public string playerUsername = "Player";
+        public ulong actualClientId;
+        public bool isPlayerControlled = true;
+        public bool isPlayerDead;
+        public bool isInsideFactory;
+        public bool isInHangarShipRoom;
+        public int health = 100;
+        public int currentSuitID;
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true,
+            CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false,
+            Vector3 force = default)
+        {
+            health = Mathf.Max(0, health - damageNumber);
+            if (health == 0) isPlayerDead = true;
+        }
+    }
+}
+
+public enum CauseOfDeath { Unknown, Mauling }
+
+public class StartOfRound : MonoBehaviour
+{
+    public static StartOfRound Instance;
+    public GameNetcodeStuff.PlayerControllerB[] allPlayerScripts = new GameNetcodeStuff.PlayerControllerB[0];
+    public bool inShipPhase = true;
+    public List<GameObject> playerRagdolls = new List<GameObject>();
+    public int collidersAndRoomMaskAndDefault = -1;
+    public UnlockablesList unlockablesList = new UnlockablesList();
+    void Awake() { Instance = this; }
+}
+
+public class UnlockablesList { public List<UnlockableItem> unlockables = new List<UnlockableItem>(); }
+public class UnlockableItem { public Material suitMaterial; }
+
+public class RoundManager : MonoBehaviour
+{
+    public static RoundManager Instance;
+    void Awake() { Instance = this; }
+}
+
+public class HUDManager : MonoBehaviour
+{
+    public static HUDManager Instance;
+    void Awake() { Instance = this; }
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+    public GameNetcodeStuff.PlayerControllerB localPlayerController;
+    void Awake() { Instance = this; }
+}
+
+public class TimeOfDay : MonoBehaviour
+{
+    public static TimeOfDay Instance;
+    void Awake() { Instance = this; }
+}
+
+public class Terminal : MonoBehaviour { }
+public class EnemyAI : MonoBehaviour { }
+public class Item { public bool isScrap; public string itemName; }
+
+public class GrabbableObject : MonoBehaviour
+{
+    public Item itemProperties;
+    public bool isHeld;
+    public bool isPocketed;
+    public bool isInShipRoom;
+}
+
+public class FlashlightItem : GrabbableObject { public Light flashlightBulb; }
+
+public class DeadBodyInfo : MonoBehaviour { public GameNetcodeStuff.PlayerControllerB playerScript; }
