@@ -19,9 +19,8 @@ namespace GameNetcodeStuff
         public int currentSuitID;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
 
-        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true,
-            CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false,
-            Vector3 force = default)
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX, bool callRPC, CauseOfDeath causeOfDeath,
+            int deathAnimation, bool fallDamage, Vector3 force)
         {
             health = Mathf.Max(0, health - damageNumber);
             if (health == 0) isPlayerDead = true;
@@ -29,7 +28,7 @@ namespace GameNetcodeStuff
     }
 }
 
-public enum CauseOfDeath { Unknown, Mauling }
+public enum CauseOfDeath { Mauling }
 
 public class StartOfRound : MonoBehaviour
 {
@@ -55,7 +54,7 @@ public class HUDManager : MonoBehaviour
 {
     public static HUDManager Instance;
     void Awake() { Instance = this; }
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey)
     {
     }
 }
