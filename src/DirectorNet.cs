@@ -17,6 +17,20 @@ using UnityEngine;
 namespace ParanoiaMod;
 
 /// <summary>
+/// One player's state as the scheduler sees it: built by ParanoiaDirector, sent by ClientUpdate
+/// and stored per peer on the host.
+/// </summary>
+internal struct DirectorReport
+{
+    public float Meter;
+    public float Growth;
+    public bool Alone;
+    public bool Busy;
+    public bool Running;
+    public bool Isolated;
+}
+
+/// <summary>
 /// Cross-client side of the tension director (only used while Director Network is on).
 /// Each client reports how much it is experiencing; the host's director decides when an event is
 /// due and asks the most-experienced client to start one, so the experience is guaranteed somewhere.
@@ -770,7 +784,7 @@ internal sealed class DirectorNet
         if (_rolledFor != director.Serial)
         {
             _rolledFor = director.Serial;
-            _globalRoll = director.Pending != Tier.Teaching && inTeam >= 2 &&
+            _globalRoll = director.Pending != EventDirector.Heavy && inTeam >= 2 &&
                 UnityEngine.Random.value < Mathf.Clamp01(Plugin.DirectorGlobalChance.Value);
         }
 
@@ -795,11 +809,11 @@ internal sealed class DirectorNet
         int tier = director.Pending;
         // Team is simply the opposite of the chosen peer's Isolated flag.
         bool team = !best.Report.Isolated;
-        // A plan is sent only with Teaching events; every other tier sends 0.
-        int plan = tier == Tier.Teaching ? redPlan : 0;
-        if (tier == Tier.Teaching && plan == 0)
+        // A plan is sent only with heavy events; every other tier sends 0.
+        int plan = tier == EventDirector.Heavy ? redPlan : 0;
+        if (tier == EventDirector.Heavy && plan == 0)
         {
-            tier = Tier.Light; // no scripted plan known: a plain red light is still a fair event
+            tier = EventDirector.Light; // no red light planned for the day: a light event instead
         }
 
         victimText = "victim " + best.ClientId + " (meter " + best.Report.Meter.ToString("F0") +

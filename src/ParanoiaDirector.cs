@@ -647,7 +647,7 @@ namespace ParanoiaMod
             // sounds run here and NetTick owns scheduling.
             if (Plugin.DirectorUseGlobalTimer.Value)
             {
-                if (_net.Mode == DirectorNet.NetMode.None) DirectorEvents(local, active, hauntBusy, fearBlocks);
+                if (_net.Mode == DirectorNet.NetMode.Offline) DirectorEvents(local, active, hauntBusy, fearBlocks);
                 else ShipSounds(local, active, hauntBusy, fearBlocks);
                 return;
             }
@@ -757,7 +757,7 @@ namespace ParanoiaMod
             // callbacks wired in Awake can still fire.
             _net.Poll();
             _netText = "";
-            if (!Plugin.DirectorUseGlobalTimer.Value || _net.Mode == DirectorNet.NetMode.None) return;
+            if (!Plugin.DirectorUseGlobalTimer.Value || _net.Mode == DirectorNet.NetMode.Offline) return;
 
             DirectorReport report = BuildReport();
             if (_net.Mode == DirectorNet.NetMode.Client)

@@ -6,6 +6,9 @@ using UnityEngine;
 
 namespace ParanoiaMod
 {
+    /// <summary>Where the local player is, for choosing and placing sounds.</summary>
+    internal enum Place { Inside, Outside, Ship }
+
     // Phantom sounds that play while the player is alone: footsteps walking up
     // from behind to about 3 m, steps passing by, distant monsters and screams,
     // and a quiet ambient layer. Everything is played on the local client only.
@@ -240,6 +243,29 @@ namespace ParanoiaMod
             _manual = false;
             // Automatic events use the day phase rule; only tests set _manual.
             Begin(spec, local, "auto: meter " + meter.ToString("F0") + ", " + place);
+        }
+
+        // The director's way in: the same checks as AutoTick, without the roll and cooldowns.
+        // Returns whether a sound event is running.
+        public bool TryAuto(float meter, bool isAlone, PlayerControllerB local)
+        {
+            if (!Plugin.SoundsEnabled.Value || !Plugin.SoundsAuto.Value)
+            {
+                return false;
+            }
+            if (IsRunning || local == null || !isAlone || Time.unscaledTime < _startAfter)
+            {
+                return false;
+            }
+            Place place = PlaceOf(local);
+            Spec spec = ChooseSpec(meter, local, place);
+            if (spec == null)
+            {
+                return false;
+            }
+            _manual = false;
+            Begin(spec, local, "director: meter " + meter.ToString("F0") + ", " + place);
+            return IsRunning;
         }
 
         private Spec ChooseSpec(float meter, PlayerControllerB local, Place place)

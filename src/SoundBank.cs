@@ -268,7 +268,7 @@ namespace ParanoiaMod
         /// are avoided where possible. When an enemy is given, only that enemy is picked from. Returns null when
         /// nothing fits.
         /// </summary>
-        public static Entry Pick(string tag, bool preferLevel, string enemy, AudioClip avoid)
+        public static Entry Pick(string tag, bool preferLevel, string enemy = null, AudioClip avoid = null)
         {
             if (!EnsureBuilt()) return null;
 

@@ -3,6 +3,15 @@ using UnityEngine;
 
 namespace ParanoiaMod
 {
+    /// <summary>The sound pools; each has its own folder of user sounds and its own synthesized set.</summary>
+    internal enum PoolId
+    {
+        OutdoorMonsters, FacilityMonsters, Footsteps, AmbientOutdoor, AmbientIndoor, ScreamsOutdoor, ScreamsIndoor
+    }
+
+    /// <summary>Which sounds a pick may use: Day drops night-only sounds, Night drops day-only ones.</summary>
+    internal enum DayPhase { Any, Day, Night }
+
     /// <summary>
     /// One possible voice of a trap: a ready clip, or the name of one that is synthesized on first use.
     /// </summary>
