@@ -29,7 +29,7 @@ namespace ParanoiaMod
 
         private static readonly Dictionary<int, Sprite> Marks = new Dictionary<int, Sprite>();
         private static readonly Dictionary<string, TextSprite> Texts = new Dictionary<string, TextSprite>();
-        private static Dictionary<char, string> _glyphs;
+        private static Dictionary<char, int[]> _glyphs;
 
         private sealed class TextSprite
         {
@@ -256,11 +256,11 @@ namespace ParanoiaMod
                 float top = height - Cell - l * LineCells * Cell;
                 for (int i = 0; i < lines[l].Length; i++)
                 {
-                    string rows = Glyph(lines[l][i]);
+                    int[] rows = Glyph(lines[l][i]);
                     for (int row = 0; row < 7; row++)
                     {
-                        int bits = System.Convert.ToInt32(rows.Substring(row * 2, 2), 16);
-                        int below = row < 6 ? System.Convert.ToInt32(rows.Substring(row * 2 + 2, 2), 16) : 0;
+                        int bits = rows[row];
+                        int below = row < 6 ? rows[row + 1] : 0;
                         for (int col = 0; col < 5; col++)
                         {
                             int bit = 0x10 >> col;
@@ -303,15 +303,21 @@ namespace ParanoiaMod
             return new[] { text.Substring(0, cut).Trim(), text.Substring(cut + 1).Trim() };
         }
 
-        private static string Glyph(char ch)
+        // The seven row masks of a letter, or null for a character without one.
+        private static int[] Glyph(char ch)
         {
             if (_glyphs == null)
             {
-                _glyphs = new Dictionary<char, string>();
-                foreach (string g in GlyphRows) _glyphs[g[0]] = g.Substring(1);
+                _glyphs = new Dictionary<char, int[]>();
+                foreach (string g in GlyphRows)
+                {
+                    var masks = new int[7];
+                    for (int row = 0; row < 7; row++) masks[row] = System.Convert.ToInt32(g.Substring(1 + row * 2, 2), 16);
+                    _glyphs[g[0]] = masks;
+                }
                 for (int i = 0; i < Twins.Length; i += 2) _glyphs[Twins[i]] = _glyphs[Twins[i + 1]];
             }
-            return _glyphs.TryGetValue(ch, out string rows) ? rows : null;
+            return _glyphs.TryGetValue(ch, out int[] rows) ? rows : null;
         }
 
         // ---- Drawing --------------------------------------------------------
