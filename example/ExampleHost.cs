@@ -1,0 +1,44 @@
+// The example host: plays BepInEx's chain loader and the game around the plug-in, and no more.
+// It creates Plugin on a GameObject (AddComponent runs its Awake), makes the game's singletons and
+// a local player who has landed and walked into the facility alone, and drives frames.
+using System;
+using System.IO;
+using BepInEx;
+using GameNetcodeStuff;
+using ParanoiaMod;
+using Unity.Netcode;
+using UnityEngine;
+
+public static class ExampleHost
+{
+    public static PlayerControllerB LocalPlayer;
+
+    /// <summary>BepInEx's part, then the game's: the session this player hosts, the round, the HUD and the player.</summary>
+    public static Plugin Start(string configPath)
+    {
+        Paths.ConfigPath = configPath;
+        Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+        NetworkManager.Singleton = new NetworkManager(NetworkManager.ServerClientId);
+        var game = new GameObject("Game");
+        StartOfRound round = game.AddComponent<StartOfRound>();
+        game.AddComponent<RoundManager>();
+        game.AddComponent<HUDManager>();
+        game.AddComponent<TimeOfDay>();
+        LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
+        LocalPlayer.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+        game.AddComponent<GameNetworkManager>().localPlayerController = LocalPlayer;
+        round.allPlayerScripts = new[] { LocalPlayer };
+        round.inShipPhase = false;
+        LocalPlayer.isInsideFactory = true;
+        return plugin;
+    }
+
+    /// <summary>Starts the plug-in and runs a minute of game time at 30 frames a second.</summary>
+    public static void Main(string[] args)
+    {
+        Start(args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config"));
+        Engine.Run(60f);
+        Console.WriteLine("meter after a minute alone in the facility: " + ParanoiaDirector.Instance.Meter.ToString("F1"));
+    }
+}
