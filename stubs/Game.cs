@@ -18,6 +18,7 @@ namespace GameNetcodeStuff
         public int health = 100;
         public int currentSuitID;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public DeadBodyInfo deadBody;
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX, bool callRPC, CauseOfDeath causeOfDeath,
             int deathAnimation, bool fallDamage, Vector3 force)
@@ -47,6 +48,7 @@ public class UnlockableItem { public Material suitMaterial; }
 public class RoundManager : MonoBehaviour
 {
     public static RoundManager Instance;
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     void Awake() { Instance = this; }
 }
 
@@ -73,7 +75,16 @@ public class TimeOfDay : MonoBehaviour
 }
 
 public class Terminal : MonoBehaviour { }
-public class EnemyAI : MonoBehaviour { }
+public class EnemyType { public string enemyName; }
+
+public class EnemyAI : MonoBehaviour
+{
+    public EnemyType enemyType;
+    public bool isEnemyDead;
+    public bool isOutside;
+    public GameNetcodeStuff.PlayerControllerB targetPlayer;
+    public int currentBehaviourStateIndex;
+}
 public class Item { public bool isScrap; public string itemName; }
 
 public class GrabbableObject : MonoBehaviour

@@ -111,8 +111,9 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
-                foreach (Component c in go.components.ToArray()) Destroy(c);
+                foreach (Component c in go.components.ToArray()) if (!(c is Transform)) Destroy(c);
                 go.transform.SetParent(null);
+                go.transform.destroyed = true;
                 Objects.Remove(go);
             }
             else if (obj is Component comp)
