@@ -1,6 +1,7 @@
 // The example host: plays BepInEx's chain loader and the game around the plug-in, and no more.
 // It creates Plugin on a GameObject (AddComponent runs its Awake), makes the game's singletons and
-// a local player who has landed and walked into the facility alone, and drives frames.
+// a local player who has landed and walked into the facility alone, loads one enemy type, and
+// drives frames.
 using System;
 using System.IO;
 using BepInEx;
@@ -31,6 +32,13 @@ public static class ExampleHost
         round.allPlayerScripts = new[] { LocalPlayer };
         round.inShipPhase = false;
         LocalPlayer.isInsideFactory = true;
+
+        // The game's content: one enemy type whose prefab carries its sounds (blank placeholder clips).
+        var prefab = new GameObject("CrawlerPrefab");
+        prefab.SetActive(false);
+        foreach (string clip in new[] { "CrawlerStep", "CrawlerGrowl" })
+            prefab.AddComponent<AudioSource>().clip = AudioClip.Create(clip, 44100, 1, 44100, false);
+        Engine.Assets.Add(new EnemyType { name = "Crawler", enemyName = "Crawler", enemyPrefab = prefab });
         return plugin;
     }
 

@@ -56,8 +56,12 @@ public class HUDManager : MonoBehaviour
 {
     public static HUDManager Instance;
     void Awake() { Instance = this; }
+    /// <summary>The tip on screen, "header: body"; the example host prints it.</summary>
+    public string shownTip;
     public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey)
     {
+        shownTip = headerText + ": " + bodyText;
+        Debug.Log("[HUD] " + shownTip);
     }
 }
 
@@ -75,7 +79,7 @@ public class TimeOfDay : MonoBehaviour
 }
 
 public class Terminal : MonoBehaviour { }
-public class EnemyType { public string enemyName; }
+public class EnemyType : ScriptableObject { public string enemyName; public GameObject enemyPrefab; }
 
 public class EnemyAI : MonoBehaviour
 {

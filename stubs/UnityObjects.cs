@@ -44,7 +44,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) Destroy(go);
-            Objects.Clear(); _routines.Clear(); _later.Clear();
+            Objects.Clear(); _routines.Clear(); _later.Clear(); Assets.Clear();
         }
 
         private static List<MonoBehaviour> Live() =>
