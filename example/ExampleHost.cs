@@ -1,7 +1,7 @@
 // The example host: plays BepInEx's chain loader and the game around the plug-in, and no more.
-// It creates Plugin on a GameObject (AddComponent runs its Awake), makes the game's singletons and
-// a local player who has landed and walked into the facility alone, loads one enemy type, and
-// drives frames.
+// It creates Plugin on a GameObject (AddComponent runs its Awake), makes the game's singletons, a
+// moon where one enemy type spawns inside, and a local player who has landed and walked into the
+// facility alone, and drives frames.
 using System;
 using System.IO;
 using BepInEx;
@@ -23,7 +23,7 @@ public static class ExampleHost
         NetworkManager.Singleton = new NetworkManager(NetworkManager.ServerClientId);
         var game = new GameObject("Game");
         StartOfRound round = game.AddComponent<StartOfRound>();
-        game.AddComponent<RoundManager>();
+        RoundManager rounds = game.AddComponent<RoundManager>();
         game.AddComponent<HUDManager>();
         game.AddComponent<TimeOfDay>();
         LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
@@ -38,7 +38,10 @@ public static class ExampleHost
         prefab.SetActive(false);
         foreach (string clip in new[] { "CrawlerStep", "CrawlerGrowl" })
             prefab.AddComponent<AudioSource>().clip = AudioClip.Create(clip, 44100, 1, 44100, false);
-        Engine.Assets.Add(new EnemyType { name = "Crawler", enemyName = "Crawler", enemyPrefab = prefab });
+        var crawler = new EnemyType { name = "Crawler", enemyName = "Crawler", enemyPrefab = prefab };
+        Engine.Assets.Add(crawler);
+        rounds.currentLevel = new SelectableLevel { PlanetName = "Example Moon" };
+        rounds.currentLevel.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = crawler });
         return plugin;
     }
 

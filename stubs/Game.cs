@@ -49,8 +49,19 @@ public class RoundManager : MonoBehaviour
 {
     public static RoundManager Instance;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public SelectableLevel currentLevel;
     void Awake() { Instance = this; }
 }
+
+/// <summary>The moon the round is on, with the enemies that spawn inside and outside.</summary>
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName;
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
+}
+
+public class SpawnableEnemyWithRarity { public EnemyType enemyType; }
 
 public class HUDManager : MonoBehaviour
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 public class WavReaderTests
 {
-    static byte[] Wav(int format, int channels, int rate, int bits, byte[] data)
+    internal static byte[] Wav(int format, int channels, int rate, int bits, byte[] data)
     {
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
