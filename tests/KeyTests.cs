@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using ParanoiaMod;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -16,8 +15,6 @@ public class KeyTests
     public void KillSwitchMutesAndTheDevComboOpensTheTestKeys()
     {
         string dir = TestHost.Start();
-        string log = "";
-        ManualLogSource.Logged += (level, line) => log += line + "\n";
         Engine.Run(5f);
 
         Press(Key.F8);
@@ -37,11 +34,11 @@ public class KeyTests
         Press(Key.F7);
         Assert.True(BeepPlaying);
         Press(Key.Insert);
-        Assert.Contains("World event: blink", log);
+        Assert.Contains("World event: blink", TestHost.Log);
         Press(Key.F6);
-        Assert.Contains("Phantom sound: FootstepsBehind (manual test)", log);
+        Assert.Contains("Phantom sound: FootstepsBehind (manual test)", TestHost.Log);
         Press(Key.F4);
-        Assert.Contains("Audition 1/2 [step] Crawler/CrawlerStep", log);
+        Assert.Contains("Audition 1/2 [step] Crawler/CrawlerStep", TestHost.Log);
         Press(Key.F3);
         Assert.Contains("BannedClips = Crawler/CrawlerStep", File.ReadAllText(Path.Combine(dir, "local.paranoiamod.cfg")));
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
@@ -37,8 +36,6 @@ public class MeterTests
     public void AChasingMonsterAndAFirstSeenBodyRaiseTheMeter()
     {
         TestHost.Start(FearOn);
-        string log = "";
-        ManualLogSource.Logged += (level, line) => log += line + "\n";
 
         var monster = new GameObject("Monster").AddComponent<EnemyAI>();
         monster.enemyType = new EnemyType { enemyName = "Crawler" };
@@ -48,7 +45,7 @@ public class MeterTests
         RoundManager.Instance.SpawnedEnemies.Add(monster);
         Engine.Run(2f);
         Assert.True(TestHost.Meter > 10f);          // rises near 8 a second, not 0.56
-        Assert.Contains("Crawler is chasing you", log);
+        Assert.Contains("Crawler is chasing you", TestHost.Log);
 
         monster.isEnemyDead = true;
         PlayerControllerB mate = Crewmate(new Vector3(0f, 0f, 40f));
@@ -58,7 +55,7 @@ public class MeterTests
         float before = TestHost.Meter;
         Engine.Run(0.5f);
         Assert.True(TestHost.Meter - before > 12f); // the one-time jump
-        Assert.Contains("the chase is over", log);
+        Assert.Contains("the chase is over", TestHost.Log);
         before = TestHost.Meter;
         Engine.Run(0.5f);
         Assert.True(TestHost.Meter - before < 2f);  // once per body

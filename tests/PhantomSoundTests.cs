@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
 
@@ -16,22 +15,20 @@ public class PhantomSoundTests
     public void AloneThePlayerHearsHisOwnFilesAndSynthesizedMonsters()
     {
         string dir = TestHost.Start(Cfg);
-        string log = "";
-        ManualLogSource.Logged += (level, line) => log += line + "\n";
         string folder = Path.Combine(dir, "ParanoiaMod", "sounds", "ambient_indoor");
         Directory.CreateDirectory(folder);
         File.WriteAllBytes(Path.Combine(folder, "drip.wav"), WavReaderTests.Wav(1, 1, 8000, 8, Enumerable.Repeat((byte)192, 8000).ToArray()));
 
         Engine.Run(0.1f);
-        Assert.Contains("Custom sound loaded: ambient_indoor/drip.wav (1.0 s).", log);
+        Assert.Contains("Custom sound loaded: ambient_indoor/drip.wav (1.0 s).", TestHost.Log);
         AudioSource drip = Playing("ParanoiaUser_drip.wav");
         float[] data = new float[8000];
         drip.clip.GetData(data, 0);
         Assert.All(data, v => Assert.Equal(0.5f, v));
 
-        for (int i = 0; i < 60 * 30 && !log.Contains("(auto: meter"); i++) Engine.Frame(1f / 30f);
-        Assert.Contains("Phantom sound: FacilityMonster (auto: meter 20, Inside)", log);
-        Assert.Contains("FacilityMonster: synth ", log);
+        for (int i = 0; i < 60 * 30 && !TestHost.Log.Contains("(auto: meter"); i++) Engine.Frame(1f / 30f);
+        Assert.Contains("Phantom sound: FacilityMonster (auto: meter 20, Inside)", TestHost.Log);
+        Assert.Contains("FacilityMonster: synth ", TestHost.Log);
         AudioClip growl = Object.FindObjectsOfType<AudioSource>().First(s => s.isPlaying && s.clip != drip.clip).clip;
         data = new float[growl.samples * growl.channels];
         growl.GetData(data, 0);
