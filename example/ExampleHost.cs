@@ -28,10 +28,38 @@ public static class ExampleHost
         game.AddComponent<TimeOfDay>();
         LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
         LocalPlayer.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
+        LocalPlayer.gameplayCamera.transform.SetParent(LocalPlayer.transform);
+        LocalPlayer.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         game.AddComponent<GameNetworkManager>().localPlayerController = LocalPlayer;
         round.allPlayerScripts = new[] { LocalPlayer };
         round.inShipPhase = false;
         LocalPlayer.isInsideFactory = true;
+        // The player holds a lit flashlight.
+        var flashlight = new GameObject("Flashlight").AddComponent<FlashlightItem>();
+        flashlight.transform.SetParent(LocalPlayer.transform);
+        flashlight.flashlightBulb = flashlight.gameObject.AddComponent<Light>();
+        flashlight.flashlightBulb.type = LightType.Spot;
+        flashlight.flashlightBulb.intensity = 100f;
+        flashlight.isHeld = true;
+        LocalPlayer.ItemSlots[0] = LocalPlayer.currentlyHeldObjectServer = flashlight;
+
+        // The facility around the player: a floor, four walls and powered ceiling lamps.
+        Block(new Vector3(0f, -0.5f, 0f), new Vector3(24f, 1f, 24f));
+        for (int side = -1; side <= 1; side += 2)
+        {
+            Block(new Vector3(12f * side, 2f, 0f), new Vector3(1f, 4f, 24f));
+            Block(new Vector3(0f, 2f, 12f * side), new Vector3(24f, 4f, 1f));
+        }
+        for (int i = 0; i < 5; i++)
+        {
+            var lamp = new GameObject("Lamp");
+            lamp.transform.position = new Vector3(i * 5f - 10f, 3.8f, 0f);
+            lamp.AddComponent<Light>();
+            Animator power = lamp.AddComponent<Animator>();
+            power.runtimeAnimatorController = new RuntimeAnimatorController();
+            power.SetBool("on", true);
+            rounds.allPoweredLightsAnimators.Add(power);
+        }
 
         // The game's content: one enemy type whose prefab carries its sounds (blank placeholder clips).
         var prefab = new GameObject("CrawlerPrefab");
@@ -43,6 +71,16 @@ public static class ExampleHost
         rounds.currentLevel = new SelectableLevel { PlanetName = "Example Moon" };
         rounds.currentLevel.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = crawler });
         return plugin;
+    }
+
+    /// <summary>A wall or floor of the facility: a rendered box collider.</summary>
+    static void Block(Vector3 center, Vector3 size)
+    {
+        var block = new GameObject("Wall");
+        block.transform.position = center;
+        block.transform.localScale = size;
+        block.AddComponent<BoxCollider>();
+        block.AddComponent<MeshRenderer>();
     }
 
     /// <summary>Starts the plug-in and runs a minute of game time at 30 frames a second.</summary>

@@ -18,6 +18,7 @@ namespace GameNetcodeStuff
         public int health = 100;
         public int currentSuitID;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public GrabbableObject currentlyHeldObjectServer;
         public DeadBodyInfo deadBody;
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX, bool callRPC, CauseOfDeath causeOfDeath,
@@ -50,6 +51,7 @@ public class RoundManager : MonoBehaviour
     public static RoundManager Instance;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public SelectableLevel currentLevel;
+    public List<Animator> allPoweredLightsAnimators = new List<Animator>();
     void Awake() { Instance = this; }
 }
 

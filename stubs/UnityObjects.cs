@@ -40,11 +40,13 @@ namespace UnityEngine
             while (Time.time < end) Frame(dt);
         }
 
-        /// <summary>Destroys every object, as when the game quits.</summary>
+        /// <summary>Destroys every object and leaves the lobby, as when the game quits.</summary>
         public static void Reset()
         {
             foreach (GameObject go in Objects.ToArray()) Destroy(go);
             Objects.Clear(); _routines.Clear(); _later.Clear(); Assets.Clear();
+            Unity.Netcode.NetworkManager.Lobby.Clear();
+            Unity.Netcode.NetworkManager.Singleton = null;
         }
 
         private static List<MonoBehaviour> Live() =>

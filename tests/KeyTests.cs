@@ -7,7 +7,7 @@ using Xunit;
 
 public class KeyTests
 {
-    static void Press(params Key[] keys) { Keyboard.current.Press(keys); Engine.Run(0.1f); }
+    internal static void Press(params Key[] keys) { Keyboard.current.Press(keys); Engine.Run(0.1f); }
     static string Tip => HUDManager.Instance.shownTip;
     static bool BeepPlaying => Object.FindObjectsOfType<AudioSource>().Any(s => s.clip == TestSounds.Beep && s.isPlaying);
 

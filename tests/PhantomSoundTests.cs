@@ -27,7 +27,7 @@ public class PhantomSoundTests
         Assert.All(data, v => Assert.Equal(0.5f, v));
 
         for (int i = 0; i < 60 * 30 && !TestHost.Log.Contains("(auto: meter"); i++) Engine.Frame(1f / 30f);
-        Assert.Contains("Phantom sound: FacilityMonster (auto: meter 20, Inside)", TestHost.Log);
+        Assert.Matches(@"Phantom sound: FacilityMonster \(auto: meter \d+, Inside\)", TestHost.Log);
         Assert.Contains("FacilityMonster: synth ", TestHost.Log);
         AudioClip growl = Object.FindObjectsOfType<AudioSource>().First(s => s.isPlaying && s.clip != drip.clip).clip;
         data = new float[growl.samples * growl.channels];

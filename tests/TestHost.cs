@@ -13,6 +13,7 @@ static class TestHost
     public static string Start(string cfg = null)
     {
         Engine.Reset();
+        Plugin.DevUnlocked = false;
         Log = "";
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         if (cfg != null)
