@@ -61,6 +61,21 @@ public static class ExampleHost
             rounds.allPoweredLightsAnimators.Add(power);
         }
 
+        // The ship, landed 100 m away: its room lights, its hangar doors and the terminal with its screen.
+        round.elevatorTransform = new GameObject("Ship").transform;
+        round.elevatorTransform.position = new Vector3(0f, 0f, -100f);
+        for (int i = 0; i < 3; i++)
+            new GameObject("ShipLight").AddComponent<Light>().transform.SetParent(round.elevatorTransform, false);
+        round.shipDoorsAnimator = new GameObject("ShipDoors").AddComponent<Animator>();
+        round.shipDoorsAnimator.runtimeAnimatorController = new RuntimeAnimatorController();
+        round.shipDoorsAnimator.SetBool("Closed", false);
+        Terminal terminal = new GameObject("Terminal").AddComponent<Terminal>();
+        terminal.transform.SetParent(round.elevatorTransform, false);
+        terminal.terminalLight = terminal.gameObject.AddComponent<Light>();
+        terminal.terminalUIScreen = new GameObject("TerminalScreen").AddComponent<Canvas>();
+        terminal.terminalUIScreen.renderMode = RenderMode.WorldSpace;
+        terminal.terminalUIScreen.transform.SetParent(terminal.transform, false);
+
         // The game's content: one enemy type whose prefab carries its sounds (blank placeholder clips).
         var prefab = new GameObject("CrawlerPrefab");
         prefab.SetActive(false);

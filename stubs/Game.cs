@@ -19,6 +19,7 @@ namespace GameNetcodeStuff
         public int currentSuitID;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public GrabbableObject currentlyHeldObjectServer;
+        public bool inTerminalMenu;
         public DeadBodyInfo deadBody;
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX, bool callRPC, CauseOfDeath causeOfDeath,
@@ -37,6 +38,9 @@ public class StartOfRound : MonoBehaviour
     public static StartOfRound Instance;
     public GameNetcodeStuff.PlayerControllerB[] allPlayerScripts = new GameNetcodeStuff.PlayerControllerB[0];
     public bool inShipPhase = true;
+    public Transform elevatorTransform;
+    public Animator shipDoorsAnimator;
+    public bool hangarDoorsClosed;
     public List<GameObject> playerRagdolls = new List<GameObject>();
     public int collidersAndRoomMaskAndDefault = -1;
     public UnlockablesList unlockablesList = new UnlockablesList();
@@ -91,7 +95,7 @@ public class TimeOfDay : MonoBehaviour
     void Awake() { Instance = this; }
 }
 
-public class Terminal : MonoBehaviour { }
+public class Terminal : MonoBehaviour { public Canvas terminalUIScreen; public Light terminalLight; }
 public class EnemyType : ScriptableObject { public string enemyName; public GameObject enemyPrefab; }
 
 public class EnemyAI : MonoBehaviour
