@@ -39,9 +39,7 @@ public class RedLightTests
         Assert.True(MarksShown > 0);
         Assert.Contains(Object.FindObjectsOfType<Light>(), l => l.enabled && l.color.r > 0.9f && l.color.g < 0.1f);
         AudioSource hum = Object.FindObjectsOfType<AudioSource>().Single(s => s.clip != null && s.clip.name == "ParanoiaAvengerHum");
-        var data = new float[hum.clip.samples];
-        hum.clip.GetData(data, 0);
-        Assert.True(hum.isPlaying && data.Max() > 0.05f);
+        Assert.True(TestHost.Sounding(hum.clip));
         Assert.Equal((0ul, (byte)1, true), LastRed(peer));
 
         Engine.Run(70f);

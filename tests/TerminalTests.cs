@@ -11,15 +11,6 @@ public class TerminalTests
     const string Cfg = "[Meta]\nConfigRevision = 16\n[Director]\nUseGlobalTimer = false\n[Terminal]\nEnabled = true\n" +
                        "AlertShare = 0\nSoundsMinTension = 0\nSoundsCooldownSeconds = 0\nSoundsChancePerSecond = 1\n";
 
-    static bool Sounding(AudioClip clip)
-    {
-        AudioSource source = Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.clip == clip && s.isPlaying);
-        if (source == null) return false;
-        var data = new float[clip.samples * clip.channels];
-        clip.GetData(data, 0);
-        return data.Max() > 0.05f;
-    }
-
     static bool OnScreen(string text) => Object.FindObjectsOfType<TextMeshProUGUI>().Any(t => t.text == text && t.color.a > 0f);
 
     [Fact]
@@ -34,7 +25,7 @@ public class TerminalTests
 
         for (int i = 0; i < 60 && !TestHost.Log.Contains("ghost typing"); i++) Engine.Run(2f);
         Engine.Run(0.1f);
-        Assert.True(Sounding(TerminalAudio.Typing));
+        Assert.True(TestHost.Sounding(TerminalAudio.Typing));
         Engine.Run(10f);
         Assert.Contains("Terminal haunt (sounds) finished.", TestHost.Log);
 
@@ -42,7 +33,7 @@ public class TerminalTests
         KeyTests.Press(Key.F11);
         Engine.Run(1f);
         Assert.True(OnScreen("WARNING"));
-        Assert.True(Sounding(TerminalAudio.Alert));
+        Assert.True(TestHost.Sounding(TerminalAudio.Alert));
         Assert.True(round.shipDoorsAnimator.GetBool("Closed"));
 
         player.inTerminalMenu = true;

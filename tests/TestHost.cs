@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BepInEx.Logging;
 using ParanoiaMod;
 using UnityEngine;
@@ -26,4 +27,14 @@ static class TestHost
     }
 
     public static float Meter => ParanoiaDirector.Instance.Meter;
+
+    /// <summary>Whether a source plays the clip and the clip holds a real sound.</summary>
+    public static bool Sounding(AudioClip clip)
+    {
+        AudioSource source = Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.clip == clip && s.isPlaying);
+        if (source == null) return false;
+        var data = new float[clip.samples * clip.channels];
+        clip.GetData(data, 0);
+        return data.Max() > 0.05f;
+    }
 }
