@@ -44,12 +44,21 @@ public static class ExampleHost
         LocalPlayer.ItemSlots[0] = LocalPlayer.currentlyHeldObjectServer = flashlight;
 
         // The facility around the player: a floor, four walls and powered ceiling lamps.
+        _concrete = new Material(Shader.Find("HDRP/Lit")) { name = "Concrete" };
         Block(new Vector3(0f, -0.5f, 0f), new Vector3(24f, 1f, 24f));
         for (int side = -1; side <= 1; side += 2)
         {
             Block(new Vector3(12f * side, 2f, 0f), new Vector3(1f, 4f, 24f));
             Block(new Vector3(0f, 2f, 12f * side), new Vector3(24f, 4f, 1f));
         }
+        // Behind the player, a wall across the room with a doorway and its locked door.
+        for (int side = -1; side <= 1; side += 2)
+            Block(new Vector3(6.3f * side, 2f, -8f), new Vector3(11.4f, 4f, 0.2f));
+        Block(new Vector3(0f, 3.1f, -8f), new Vector3(1.2f, 1.8f, 0.2f));
+        GameObject door = Block(new Vector3(0f, 1.1f, -8f), new Vector3(1.2f, 2.2f, 0.1f));
+        door.name = "Door";
+        door.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Steel" };
+        door.AddComponent<DoorLock>();
         for (int i = 0; i < 5; i++)
         {
             var lamp = new GameObject("Lamp");
@@ -88,14 +97,17 @@ public static class ExampleHost
         return plugin;
     }
 
-    /// <summary>A wall or floor of the facility: a rendered box collider.</summary>
-    static void Block(Vector3 center, Vector3 size)
+    static Material _concrete;
+
+    /// <summary>A wall or floor of the facility: a box collider rendered in concrete.</summary>
+    static GameObject Block(Vector3 center, Vector3 size)
     {
         var block = new GameObject("Wall");
         block.transform.position = center;
         block.transform.localScale = size;
         block.AddComponent<BoxCollider>();
-        block.AddComponent<MeshRenderer>();
+        block.AddComponent<MeshRenderer>().sharedMaterial = _concrete;
+        return block;
     }
 
     /// <summary>Starts the plug-in and runs a minute of game time at 30 frames a second.</summary>

@@ -95,6 +95,8 @@ public class TimeOfDay : MonoBehaviour
     void Awake() { Instance = this; }
 }
 
+public class DoorLock : MonoBehaviour { }
+
 public class Terminal : MonoBehaviour { public Canvas terminalUIScreen; public Light terminalLight; }
 public class EnemyType : ScriptableObject { public string enemyName; public GameObject enemyPrefab; }
 
