@@ -183,7 +183,7 @@ namespace UnityEngine
             if (types != null) foreach (Type t in types) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -205,9 +205,21 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
+            if ((c is Canvas || c is UI.Image || c is TMPro.TextMeshProUGUI) && !(transform is RectTransform)) UseRectTransform();
             components.Add(c);
             if (c is MonoBehaviour mb && activeInHierarchy) { Engine.Call(mb, "Awake"); if (mb) Engine.Call(mb, "OnEnable"); }
             return c;
+        }
+
+        /// <summary>A UI element (canvas, image, text) gets a RectTransform in place of its plain Transform, as in Unity.</summary>
+        private void UseRectTransform()
+        {
+            Transform old = transform;
+            var rt = new RectTransform { gameObject = this, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            foreach (Transform child in old.children.ToList()) child.SetParent(rt, false);
+            rt.SetParent(old.parent, false);
+            old.SetParent(null, false);
+            components[components.IndexOf(old)] = transform = rt;
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
