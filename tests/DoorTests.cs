@@ -11,7 +11,7 @@ public class DoorTests
     {
         TestHost.Start("[Director]\nUseGlobalTimer = false\n");
         Renderer door = Object.FindObjectOfType<DoorLock>().GetComponent<Renderer>();
-        KeyTests.Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
+        KeyTests.TestKeysOn();
         KeyTests.Press(Key.F12);
         Engine.Run(1f);
 

@@ -8,6 +8,8 @@ using Xunit;
 public class KeyTests
 {
     internal static void Press(params Key[] keys) { Keyboard.current.Press(keys); Engine.Run(0.1f); }
+    /// <summary>The dev combo, which turns the test keys on.</summary>
+    internal static void TestKeysOn() => Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
     static string Tip => HUDManager.Instance.shownTip;
     static bool BeepPlaying => Object.FindObjectsOfType<AudioSource>().Any(s => s.clip == TestSounds.Beep && s.isPlaying);
 
@@ -27,7 +29,7 @@ public class KeyTests
         Press(Key.F7);
         Assert.False(BeepPlaying);                 // test keys are off by default
 
-        Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
+        TestKeysOn();
         Assert.Equal("Paranoia: Test keys ON", Tip);
         Press(Key.F10);
         Assert.StartsWith("Paranoia: Meter ", Tip);

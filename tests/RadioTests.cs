@@ -11,7 +11,7 @@ public class RadioTests
     public void TheRadioSpeaksASynthesizedLineWithItsCaptionAndThenFallsSilent()
     {
         TestHost.Start("[Meta]\nConfigRevision = 16\n[Director]\nUseGlobalTimer = false\n[Radio]\nEnabled = true\n");
-        KeyTests.Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
+        KeyTests.TestKeysOn();
         KeyTests.Press(Key.Home);
         Engine.Run(1.5f);
 

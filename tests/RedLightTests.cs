@@ -30,7 +30,7 @@ public class RedLightTests
         var peer = new Peer(1);
         peer.Send("Hello");
         Engine.Run(1f);
-        KeyTests.Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
+        KeyTests.TestKeysOn();
         KeyTests.Press(Key.LeftShift, Key.F5);
         Engine.Run(5f);
 

@@ -29,7 +29,7 @@ public class TerminalTests
         Engine.Run(10f);
         Assert.Contains("Terminal haunt (sounds) finished.", TestHost.Log);
 
-        KeyTests.Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
+        KeyTests.TestKeysOn();
         KeyTests.Press(Key.F11);
         Engine.Run(1f);
         Assert.True(OnScreen("WARNING"));
