@@ -33,6 +33,9 @@ public class RedLightTests
         KeyTests.TestKeysOn();
         KeyTests.Press(Key.LeftShift, Key.F5);
         Engine.Run(5f);
+        // The player turns round to the wall behind, where the marks are written.
+        ExampleHost.LocalPlayer.gameplayCamera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+        Engine.Run(0.5f);
 
         Assert.Contains("Blood avenger spawned", TestHost.Log);
         Assert.False(PowerOn);

@@ -14,6 +14,7 @@ static class TestHost
     public static string Start(string cfg = null)
     {
         Engine.Reset();
+        Random.InitState(12345); // the same rolls in each test, whatever order the tests run in
         Plugin.DevUnlocked = false;
         Log = "";
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
