@@ -24,7 +24,9 @@ public static class ExampleHost
         var game = new GameObject("Game");
         StartOfRound round = game.AddComponent<StartOfRound>();
         RoundManager rounds = game.AddComponent<RoundManager>();
-        game.AddComponent<HUDManager>();
+        HUDManager hud = game.AddComponent<HUDManager>();
+        hud.clockNumber = new GameObject("Clock").AddComponent<TMPro.TextMeshProUGUI>();
+        hud.clockNumber.text = "11:45\nAM";
         game.AddComponent<TimeOfDay>();
         LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
         LocalPlayer.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
@@ -59,16 +61,27 @@ public static class ExampleHost
         door.name = "Door";
         door.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Steel" };
         door.AddComponent<DoorLock>();
+        // Ahead on the right a wall juts out, with a corner to look round; behind, a stack of crates.
+        Block(new Vector3(4.5f, 2f, 5f), new Vector3(6f, 4f, 0.2f));
+        Block(new Vector3(0f, 0.75f, -3.5f), new Vector3(2.5f, 1.5f, 1f));
+        // A row of ceiling lamps across the room ahead.
         for (int i = 0; i < 5; i++)
         {
             var lamp = new GameObject("Lamp");
-            lamp.transform.position = new Vector3(i * 5f - 10f, 3.8f, 0f);
+            lamp.transform.position = new Vector3(i * 5f - 10f, 3.8f, 6f);
             lamp.AddComponent<Light>();
             Animator power = lamp.AddComponent<Animator>();
             power.runtimeAnimatorController = new RuntimeAnimatorController();
             power.SetBool("on", true);
             rounds.allPoweredLightsAnimators.Add(power);
         }
+
+        // Loose scrap on the floor to the player's left.
+        var scrap = new GameObject("Scrap").AddComponent<GrabbableObject>();
+        scrap.itemProperties = new Item { isScrap = true, itemName = "Brass bell" };
+        scrap.transform.position = new Vector3(-7f, 0.1f, -1f);
+        scrap.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Bell" };
+        scrap.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Brass" };
 
         // The ship, landed 100 m away: its room lights, its hangar doors and the terminal with its screen.
         round.elevatorTransform = new GameObject("Ship").transform;
@@ -85,7 +98,14 @@ public static class ExampleHost
         terminal.terminalUIScreen.renderMode = RenderMode.WorldSpace;
         terminal.terminalUIScreen.transform.SetParent(terminal.transform, false);
 
-        // The game's content: one enemy type whose prefab carries its sounds (blank placeholder clips).
+        // The game's content: the players' ragdoll and suit, one enemy type whose prefab carries its sounds (blank placeholder clips).
+        var ragdoll = new GameObject("PlayerRagdoll");
+        ragdoll.SetActive(false);
+        ragdoll.AddComponent<DeadBodyInfo>();
+        ragdoll.AddComponent<Rigidbody>();
+        ragdoll.AddComponent<SkinnedMeshRenderer>();
+        round.playerRagdolls.Add(ragdoll);
+        round.unlockablesList.unlockables.Add(new UnlockableItem { suitMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Orange suit" } });
         var prefab = new GameObject("CrawlerPrefab");
         prefab.SetActive(false);
         foreach (string clip in new[] { "CrawlerStep", "CrawlerGrowl" })

@@ -75,6 +75,7 @@ public class HUDManager : MonoBehaviour
     void Awake() { Instance = this; }
     /// <summary>The tip on screen, "header: body"; the example host prints it.</summary>
     public string shownTip;
+    public TMPro.TextMeshProUGUI clockNumber;
     public void DisplayTip(string headerText, string bodyText, bool isWarning, bool useSave, string prefsKey)
     {
         shownTip = headerText + ": " + bodyText;

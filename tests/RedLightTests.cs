@@ -41,8 +41,9 @@ public class RedLightTests
         Assert.False(PowerOn);
         Assert.True(MarksShown > 0);
         Assert.Contains(Object.FindObjectsOfType<Light>(), l => l.enabled && l.color.r > 0.9f && l.color.g < 0.1f);
-        AudioSource hum = Object.FindObjectsOfType<AudioSource>().Single(s => s.clip != null && s.clip.name == "ParanoiaAvengerHum");
-        Assert.True(TestHost.Sounding(hum.clip));
+        // The avenger breathes its hum, or the raspy voice's breath once the voice is built.
+        AudioSource breath = Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "ParanoiaAvenger");
+        Assert.True(TestHost.Sounding(breath.clip));
         Assert.Equal((0ul, (byte)1, true), LastRed(peer));
 
         Engine.Run(70f);
