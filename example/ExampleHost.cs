@@ -46,7 +46,7 @@ public static class ExampleHost
         LocalPlayer.ItemSlots[0] = LocalPlayer.currentlyHeldObjectServer = flashlight;
 
         // The facility around the player: a floor, four walls and powered ceiling lamps.
-        _concrete = new Material(Shader.Find("HDRP/Lit")) { name = "Concrete" };
+        _concrete = Lit("Concrete");
         Block(new Vector3(0f, -0.5f, 0f), new Vector3(24f, 1f, 24f));
         for (int side = -1; side <= 1; side += 2)
         {
@@ -59,7 +59,7 @@ public static class ExampleHost
         Block(new Vector3(0f, 3.1f, -8f), new Vector3(1.2f, 1.8f, 0.2f));
         GameObject door = Block(new Vector3(0f, 1.1f, -8f), new Vector3(1.2f, 2.2f, 0.1f));
         door.name = "Door";
-        door.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Steel" };
+        door.GetComponent<Renderer>().sharedMaterial = Lit("Steel");
         door.AddComponent<DoorLock>();
         // Ahead on the right a wall juts out, with a corner to look round; behind, a stack of crates.
         Block(new Vector3(4.5f, 2f, 5f), new Vector3(6f, 4f, 0.2f));
@@ -81,7 +81,7 @@ public static class ExampleHost
         scrap.itemProperties = new Item { isScrap = true, itemName = "Brass bell" };
         scrap.transform.position = new Vector3(-7f, 0.1f, -1f);
         scrap.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Bell" };
-        scrap.gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Brass" };
+        scrap.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Lit("Brass");
 
         // The ship, landed 100 m away: its room lights, its hangar doors and the terminal with its screen.
         round.elevatorTransform = new GameObject("Ship").transform;
@@ -105,7 +105,7 @@ public static class ExampleHost
         ragdoll.AddComponent<Rigidbody>();
         ragdoll.AddComponent<SkinnedMeshRenderer>();
         round.playerRagdolls.Add(ragdoll);
-        round.unlockablesList.unlockables.Add(new UnlockableItem { suitMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "Orange suit" } });
+        round.unlockablesList.unlockables.Add(new UnlockableItem { suitMaterial = Lit("Orange suit") });
         var prefab = new GameObject("CrawlerPrefab");
         prefab.SetActive(false);
         foreach (string clip in new[] { "CrawlerStep", "CrawlerGrowl" })
@@ -118,6 +118,9 @@ public static class ExampleHost
     }
 
     static Material _concrete;
+
+    /// <summary>A material on the game's lit shader.</summary>
+    static Material Lit(string name) => new Material(Shader.Find("HDRP/Lit")) { name = name };
 
     /// <summary>A wall or floor of the facility: a box collider rendered in concrete.</summary>
     static GameObject Block(Vector3 center, Vector3 size)

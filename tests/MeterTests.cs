@@ -1,4 +1,3 @@
-using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 using Xunit;
@@ -6,14 +5,6 @@ using Xunit;
 public class MeterTests
 {
     const string FearOn = "[Meta]\nConfigRevision = 16\n[Fear]\nEnabled = true\n";
-
-    static PlayerControllerB Crewmate(Vector3 at)
-    {
-        var mate = new GameObject("Crewmate").AddComponent<PlayerControllerB>();
-        mate.transform.position = at;
-        StartOfRound.Instance.allPlayerScripts = StartOfRound.Instance.allPlayerScripts.Append(mate).ToArray();
-        return mate;
-    }
 
     [Fact]
     public void MeterGrowsAloneInTheFacilityAndFallsNearACrewmate()
@@ -23,11 +14,11 @@ public class MeterTests
         float alone = TestHost.Meter;
         Assert.InRange(alone, 5.0f, 6.2f);          // 0.35 x 1.6 a second
 
-        Crewmate(new Vector3(0f, 0f, 40f));         // beyond AloneDistance 35: still alone
+        TestHost.Crewmate(new Vector3(0f, 0f, 40f));         // beyond AloneDistance 35: still alone
         Engine.Run(1f);
         Assert.True(TestHost.Meter > alone);
 
-        Crewmate(new Vector3(0f, 0f, 10f));
+        TestHost.Crewmate(new Vector3(0f, 0f, 10f));
         Engine.Run(1f);
         Assert.InRange(TestHost.Meter, 0f, alone - 3f);   // falls 4 a second
     }
@@ -48,7 +39,7 @@ public class MeterTests
         Assert.Contains("Crawler is chasing you", TestHost.Log);
 
         monster.isEnemyDead = true;
-        PlayerControllerB mate = Crewmate(new Vector3(0f, 0f, 40f));
+        PlayerControllerB mate = TestHost.Crewmate(new Vector3(0f, 0f, 40f));
         mate.isPlayerDead = true;
         mate.deadBody = new GameObject("Body").AddComponent<DeadBodyInfo>();
         mate.deadBody.transform.position = new Vector3(0f, 0f, 6f);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
@@ -19,11 +18,9 @@ sealed class Peer
     public Peer(ulong clientId)
     {
         Net = new NetworkManager(clientId);
-        Player = new GameObject("Crewmate").AddComponent<PlayerControllerB>();
+        Player = TestHost.Crewmate(new Vector3(0f, 0f, 200f));
         Player.playerUsername = "Crewmate";
         Player.actualClientId = clientId;
-        Player.transform.position = new Vector3(0f, 0f, 200f);
-        StartOfRound.Instance.allPlayerScripts = StartOfRound.Instance.allPlayerScripts.Append(Player).ToArray();
         foreach (string name in new[] { "HelloAck", "Request", "World", "Red" })
             Net.CustomMessagingManager.RegisterNamedMessageHandler("ParanoiaMod." + name, (sender, r) =>
             {

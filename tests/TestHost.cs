@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx.Logging;
+using GameNetcodeStuff;
 using ParanoiaMod;
 using UnityEngine;
 
@@ -25,6 +26,15 @@ static class TestHost
         }
         ExampleHost.Start(dir);
         return dir;
+    }
+
+    /// <summary>A crewmate's player in the round, standing at the given spot.</summary>
+    public static PlayerControllerB Crewmate(Vector3 at)
+    {
+        var mate = new GameObject("Crewmate").AddComponent<PlayerControllerB>();
+        mate.transform.position = at;
+        StartOfRound.Instance.allPlayerScripts = StartOfRound.Instance.allPlayerScripts.Append(mate).ToArray();
+        return mate;
     }
 
     public static float Meter => ParanoiaDirector.Instance.Meter;
