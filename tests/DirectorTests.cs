@@ -1,7 +1,5 @@
 using System;
-using System.Linq;
 using ParanoiaMod;
-using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -20,9 +18,6 @@ public class DirectorTests
         }
     }
 
-    static FastBufferReader Last(Peer peer, string name) => peer.Received.Last(m => m.Name == name).Body;
-    static int Count(Peer peer, string name) => peer.Received.Count(m => m.Name == name);
-
     [Fact]
     public void TheHostsDirectorHandsEachTierToTheMostAfraidAndBroadcastsGlobalEvents()
     {
@@ -32,8 +27,8 @@ public class DirectorTests
 
         var peer = new Peer(1);
         peer.Send("Hello");
-        Until(() => Count(peer, "Request") > 0, 15f, (peer, 90f));
-        var r = Last(peer, "Request");
+        Until(() => peer.Count("Request") > 0, 15f, (peer, 90f));
+        var r = peer.Last("Request");
         r.ReadValueSafe(out int id);
         r.ReadValueSafe(out int tier);
         r.ReadValueSafe(out int plan);
@@ -45,8 +40,8 @@ public class DirectorTests
         Assert.Contains("heavy event started on a client", TestHost.Log);
 
         Plugin.DirectorGlobalChance.Value = 1f;
-        Until(() => Count(peer, "World") > 0, 10f, (peer, 90f));
-        var w = Last(peer, "World");
+        Until(() => peer.Count("World") > 0, 10f, (peer, 90f));
+        var w = peer.Last("World");
         w.ReadValueSafe(out int world);
         w.ReadValueSafe(out ulong victim);
         Assert.Equal(1ul, victim);
@@ -60,20 +55,20 @@ public class DirectorTests
         var (brave, scared) = (new Peer(1), new Peer(2));
         brave.Send("Hello");
         scared.Send("Hello");
-        Until(() => Count(scared, "Request") > 0, 15f, (scared, 90f), (brave, 50f));
-        Assert.Equal(0, Count(brave, "Request"));
+        Until(() => scared.Count("Request") > 0, 15f, (scared, 90f), (brave, 50f));
+        Assert.Equal(0, brave.Count("Request"));
 
         // No reply in 4 s: the next most afraid is asked.
-        Until(() => Count(brave, "Request") > 0, 6f, (scared, 90f), (brave, 50f));
-        Assert.Equal(1, Count(scared, "Request"));
-        Last(brave, "Request").ReadValueSafe(out int id);
+        Until(() => brave.Count("Request") > 0, 6f, (scared, 90f), (brave, 50f));
+        Assert.Equal(1, scared.Count("Request"));
+        brave.Last("Request").ReadValueSafe(out int id);
         brave.Send("Reply", id, false);
         Until(() => false, 3f, (scared, 90f), (brave, 50f));
-        Assert.Equal((1, 1), (Count(scared, "Request"), Count(brave, "Request")));
+        Assert.Equal((1, 1), (scared.Count("Request"), brave.Count("Request")));
 
         // Six seconds after the first failure both may be asked again, the most afraid first.
-        Until(() => Count(scared, "Request") > 1, 5f, (scared, 90f), (brave, 50f));
-        Assert.Equal((2, 1), (Count(scared, "Request"), Count(brave, "Request")));
+        Until(() => scared.Count("Request") > 1, 5f, (scared, 90f), (brave, 50f));
+        Assert.Equal((2, 1), (scared.Count("Request"), brave.Count("Request")));
     }
 
     [Fact]

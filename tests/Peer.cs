@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
@@ -28,6 +29,10 @@ sealed class Peer
                 if (protocol == Protocol) Received.Add((name, r));
             });
     }
+
+    /// <summary>The last message of that name received, read on from its protocol number.</summary>
+    public FastBufferReader Last(string name) => Received.Last(m => m.Name == name).Body;
+    public int Count(string name) => Received.Count(m => m.Name == name);
 
     public void Send(string name, params object[] values)
     {

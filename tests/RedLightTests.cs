@@ -14,7 +14,7 @@ public class RedLightTests
     /// <summary>Victim, kind and darkness of the last red light message the peer got.</summary>
     static (ulong, byte, bool) LastRed(Peer peer)
     {
-        var r = peer.Received.Last(m => m.Name == "Red").Body;
+        var r = peer.Last("Red");
         r.ReadValueSafe(out ulong victim);
         r.ReadValueSafe(out byte kind);
         r.ReadValueSafe(out float presence);
