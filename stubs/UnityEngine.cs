@@ -119,8 +119,10 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
+            var clip = new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
                 _data = new float[lengthSamples * channels] };
+            Engine.Assets.Add(clip); // a created clip is a loaded object, found until destroyed
+            return clip;
         }
 
         public bool SetData(float[] data, int offsetSamples)

@@ -124,6 +124,7 @@ namespace UnityEngine
                 if (comp is MonoBehaviour mb) { StopAll(mb); Call(mb, "OnDestroy"); }
                 comp.gameObject.components.Remove(comp);
             }
+            else Assets.Remove(obj);
             obj.destroyed = true;
         }
 
