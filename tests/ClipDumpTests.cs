@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
@@ -28,6 +27,6 @@ public class ClipDumpTests
         Assert.Contains("CrawlerStep\t1.00s\t1ch", lines);
         Assert.Equal(lines.Distinct().OrderBy(l => l, StringComparer.OrdinalIgnoreCase), lines);
         Assert.Contains($"Dumped {lines.Length} audio clips", TestHost.Log);
-        Assert.Equal("Paranoia: Audio clip list saved to BepInEx/config", HUDManager.Instance.shownTip);
+        Assert.Equal("Paranoia: Audio clip list saved to BepInEx/config", KeyTests.Tip);
     }
 }

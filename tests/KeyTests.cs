@@ -10,7 +10,7 @@ public class KeyTests
     internal static void Press(params Key[] keys) { Keyboard.current.Press(keys); Engine.Run(0.1f); }
     /// <summary>The dev combo, which turns the test keys on.</summary>
     internal static void TestKeysOn() => Press(Key.LeftCtrl, Key.LeftShift, Key.LeftAlt, Key.F10);
-    static string Tip => HUDManager.Instance.shownTip;
+    internal static string Tip => HUDManager.Instance.shownTip;
     static bool BeepPlaying => Object.FindObjectsOfType<AudioSource>().Any(s => s.clip == TestSounds.Beep && s.isPlaying);
 
     [Fact]

@@ -25,7 +25,7 @@ public class WorldEventTests
             [WorldEvents.Blink] = () => LampsOff == 5,
             [WorldEvents.Heartbeat] = () => TestHost.Sounding(TestSounds.Heartbeat),
             [WorldEvents.Knock] = () => TestHost.Sounding(TerminalAudio.Knock),
-            [WorldEvents.FakeHud] = () => HUDManager.Instance.shownTip == "WARNING: LOW OXYGEN" || HUDManager.Instance.clockNumber.text == "10:45\nAM",
+            [WorldEvents.FakeHud] = () => KeyTests.Tip == "WARNING: LOW OXYGEN" || HUDManager.Instance.clockNumber.text == "10:45\nAM",
             [WorldEvents.Breath] = () => TestHost.Sounding(PhantomSynth.Get("VentWhoosh")),
             [WorldEvents.Groan] = () => TestHost.Sounding(PhantomSynth.Get("LowMoan")),
             [WorldEvents.LightsChain] = () => LampsOff == 3,
