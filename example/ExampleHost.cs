@@ -27,7 +27,8 @@ public static class ExampleHost
         HUDManager hud = game.AddComponent<HUDManager>();
         hud.clockNumber = new GameObject("Clock").AddComponent<TMPro.TextMeshProUGUI>();
         hud.clockNumber.text = "11:45\nAM";
-        game.AddComponent<TimeOfDay>();
+        // The same 11:45 AM on the day's clock, which runs from 8 AM to midnight (OutdoorSafeUntil 0.55 is about 16-17 h).
+        game.AddComponent<TimeOfDay>().normalizedTimeOfDay = 3.75f / 16f;
         LocalPlayer = new GameObject("Player").AddComponent<PlayerControllerB>();
         LocalPlayer.gameplayCamera = new GameObject("Camera").AddComponent<Camera>();
         LocalPlayer.gameplayCamera.transform.SetParent(LocalPlayer.transform);

@@ -93,6 +93,8 @@ public class GameNetworkManager : MonoBehaviour
 public class TimeOfDay : MonoBehaviour
 {
     public static TimeOfDay Instance;
+    /// <summary>How much of the day has passed: 0 at its start, 1 at its end.</summary>
+    public float normalizedTimeOfDay;
     void Awake() { Instance = this; }
 }
 

@@ -24,6 +24,19 @@ public class MeterTests
     }
 
     [Fact]
+    public void OutdoorsTheMeterStaysDownByDayAndRisesAtNight()
+    {
+        TestHost.Start();
+        ExampleHost.LocalPlayer.isInsideFactory = false;
+        Engine.Run(10f);                                  // the example's 11:45 AM, before OutdoorSafeUntil
+        float day = TestHost.Meter;
+        TimeOfDay.Instance.normalizedTimeOfDay = 0.9f;    // past OutdoorFullAt
+        Engine.Run(10f);
+        Assert.Equal(0f, day);
+        Assert.InRange(TestHost.Meter, 3f, 4f);           // 0.35 a second
+    }
+
+    [Fact]
     public void AChasingMonsterAndAFirstSeenBodyRaiseTheMeter()
     {
         TestHost.Start(FearOn);
