@@ -1049,7 +1049,7 @@ namespace ParanoiaMod
                 bc.enabled = false;                               // solidified when the player steps away
                 // InDoorway and Watching then measure from the opening rather than from the door's
                 // bounds.
-                door.Center = new Vector3(way.Center.x, pos.y, way.Center.z);
+                door.Center = pos;
 
                 Plugin.Log.LogInfo("Door wall: '" + door.Name + "' opening " + way.Width.ToString("F2")
                     + " m wide, wall " + way.Thickness.ToString("F2") + " m thick, "

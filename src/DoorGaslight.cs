@@ -1543,7 +1543,7 @@ public class DoorGaslight : MonoBehaviour
             box.enabled = false;
             // The door's centre moves to the slab, so later doorway and watching checks measure
             // from the fill.
-            door.Center = new Vector3(way.Center.x, c.y, way.Center.z);
+            door.Center = c;
             Plugin.Log.LogInfo("Door wall: '" + door.Name + "' opening " + way.Width.ToString("F2") + " m wide, wall "
                 + way.Thickness.ToString("F2") + " m thick, " + (way.Material != null ? "material '" + way.Material.name + "' " + MaterialInfo(way.Material) : "fallback material")
                 + (way.FarMaterial != null && way.FarMaterial != way.Material ? ", other side '" + way.FarMaterial.name + "'" : "")
