@@ -266,6 +266,8 @@ namespace ParanoiaMod
                 StopCoroutine(_routine);
                 _routine = null;
                 _lastEnd = Time.unscaledTime;
+                // Remote clients learn of the end from this message.
+                Broadcast(0, 0f, 0f, false, true);
             }
             Cleanup();
         }

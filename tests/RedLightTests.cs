@@ -23,8 +23,8 @@ public class RedLightTests
         return (victim, kind, dark);
     }
 
-    [Fact]
-    public void TheRedLightMarksTheWallsCutsThePowerAndTheAvengerStrikesWhileThePeerSeesIt()
+    /// <summary>Starts the red light here with a crewmate's peer in the lobby, and lets it run 5 s.</summary>
+    static Peer StartRedLight()
     {
         TestHost.Start(Cfg);
         var peer = new Peer(1);
@@ -33,6 +33,13 @@ public class RedLightTests
         KeyTests.TestKeysOn();
         KeyTests.Press(Key.LeftShift, Key.F5);
         Engine.Run(5f);
+        return peer;
+    }
+
+    [Fact]
+    public void TheRedLightMarksTheWallsCutsThePowerAndTheAvengerStrikesWhileThePeerSeesIt()
+    {
+        var peer = StartRedLight();
         // The player turns round to the wall behind, where the marks are written.
         ExampleHost.LocalPlayer.gameplayCamera.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         Engine.Run(0.5f);
@@ -51,6 +58,17 @@ public class RedLightTests
         Assert.True(ExampleHost.LocalPlayer.health < 100);
         Assert.True(PowerOn);
         Assert.Equal(0, MarksShown);
+        Assert.Equal((0ul, (byte)0, false), LastRed(peer));
+    }
+
+    [Fact]
+    public void TheKillSwitchEndsTheRedLightForThePeerToo()
+    {
+        var peer = StartRedLight();
+        Assert.Equal((byte)1, LastRed(peer).Item2);
+
+        KeyTests.Press(Key.F8);
+        Assert.True(PowerOn);
         Assert.Equal((0ul, (byte)0, false), LastRed(peer));
     }
 
