@@ -169,7 +169,7 @@ namespace ParanoiaMod
             // step.
             string text = (clipName + " " + fieldName).ToLowerInvariant();
             var tags = new HashSet<string>();
-            if (ContainsAny(text, ExcludedWords)) { tags.Add("excluded"); return tags; }
+            if (ContainsAny(text.Replace("chitter", ""), ExcludedWords)) { tags.Add("excluded"); return tags; }
             if (ContainsAny(text, StepWords)) tags.Add("step");
             if (ContainsAny(text, MusicWords)) tags.Add("music");
             if (ContainsAny(text, ScreamWords)) tags.Add("scream");
