@@ -185,6 +185,11 @@ Ukrainian: kydai zvychaini WAV-fajly u potribni papky, mod pidkhopyt yikh sam (d
                         }
                         else
                         {
+                            PoolSound previous;
+                            if (UserByPath.TryGetValue(path, out previous) && previous != null && previous.Clip != null)
+                            {
+                                UnityEngine.Object.Destroy(previous.Clip);
+                            }
                             cached = LoadUser(path, id);
                             UserStamp[path] = stamp;
                             UserByPath[path] = cached;
