@@ -559,7 +559,11 @@ namespace ParanoiaMod
                 // the message is never hard to see.
                 if (turnAround)
                 {
-                    yield return StartCoroutine(WatchForTurn(local));
+                    IEnumerator watch = WatchForTurn(local);
+                    while (watch.MoveNext())
+                    {
+                        yield return watch.Current;
+                    }
                 }
             }
             finally
@@ -681,7 +685,11 @@ namespace ParanoiaMod
                                 Plugin.Log.LogInfo("Terminal haunt: sharp turn detected ("
                                     + angle.ToString("F0") + " deg, peak " + maxSpeed.ToString("F0") + " deg/s), sound behind.");
                                 yield return new WaitForSeconds(Random.Range(0.25f, 0.5f));
-                                yield return StartCoroutine(BehindSound(local));
+                                IEnumerator sound = BehindSound(local);
+                                while (sound.MoveNext())
+                                {
+                                    yield return sound.Current;
+                                }
                                 yield break;
                             }
                         }
