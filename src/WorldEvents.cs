@@ -47,6 +47,9 @@ namespace ParanoiaMod
 
         public bool IsRunning => _routine != null;
 
+        // Set by Wrap's finally, so Play can tell a routine that finished inside StartCoroutine.
+        private bool _wrapDone;
+
         /// <summary>
         /// Label for log lines only; an unknown id gives "event N".
         /// </summary>
@@ -162,7 +165,11 @@ namespace ParanoiaMod
             // Wrap runs RestoreLights and clears _routine in a finally, so a routine that ends
             // normally, by yield break or by throwing leaves no faded lights or copied objects
             // behind.
-            _routine = StartCoroutine(Wrap(routine));
+            // A routine that ends before its first yield has already run Wrap's finally here, so
+            // its handle is kept only while it is still running.
+            _wrapDone = false;
+            Coroutine started = StartCoroutine(Wrap(routine));
+            if (!_wrapDone) _routine = started;
             return true;
         }
 
@@ -181,7 +188,7 @@ namespace ParanoiaMod
             // Steps the inner routine by hand instead of yielding it whole, so the finally belongs
             // to this iterator and runs when the inner one finishes or throws.
             try { while (inner.MoveNext()) yield return inner.Current; }
-            finally { RestoreLights(); _routine = null; }
+            finally { RestoreLights(); _routine = null; _wrapDone = true; }
         }
 
         // ------------------------------------------------------------------ §3.5b blink

@@ -53,4 +53,19 @@ public class WorldEventTests
         Assert.Null(Find("ParanoiaDoorWall"));
         Assert.Null(Find("ParanoiaForeignLight"));
     }
+
+    [Fact]
+    public void AnEventThatFindsNothingToDoLetsTheNextOnePlay()
+    {
+        TestHost.Start("[Director]\nUseGlobalTimer = false\n");
+        HUDManager.Instance.clockNumber.text = "";  // no clock for the fake HUD to shift
+        var world = Object.FindObjectOfType<WorldEvents>();
+        for (int i = 0; i < 10 && !TestHost.Log.Contains("Fake HUD: clock not found."); i++)
+        {
+            Assert.True(world.Play(WorldEvents.FakeHud, false, ExampleHost.LocalPlayer));
+            Engine.Run(5f);
+        }
+        Assert.Contains("Fake HUD: clock not found.", TestHost.Log);
+        Assert.True(world.Play(WorldEvents.Heartbeat, false, ExampleHost.LocalPlayer));
+    }
 }
