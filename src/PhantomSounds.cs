@@ -704,6 +704,9 @@ namespace ParanoiaMod
         /// </summary>
         private IEnumerator Wrap(Spec spec, PlayerControllerB local)
         {
+            // One frame first: a sound that ends before its first yield would otherwise run the
+            // finally below before Begin stores _routine, and IsRunning would stay true for good.
+            yield return null;
             try
             {
                 IEnumerator inner = spec.Run(local);
