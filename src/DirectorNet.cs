@@ -190,8 +190,7 @@ internal sealed class DirectorNet
                 NetworkManager.ServerClientId,
                 w =>
                 {
-                    int p = Protocol;
-                    w.WriteValueSafe(in p);
+                    w.WriteValueSafe(Protocol);
                 }
             );
             if (_helloTries == 4)
@@ -317,8 +316,7 @@ internal sealed class DirectorNet
             sender,
             w =>
             {
-                int p = Protocol;
-                w.WriteValueSafe(in p);
+                w.WriteValueSafe(Protocol);
             }
         );
     }
@@ -397,12 +395,9 @@ internal sealed class DirectorNet
             NetworkManager.ServerClientId,
             w =>
             {
-                int p = Protocol;
-                w.WriteValueSafe(in p);
-                int idd = id;
-                w.WriteValueSafe(in idd);
-                bool ook = ok;
-                w.WriteValueSafe(in ook);
+                w.WriteValueSafe(Protocol);
+                w.WriteValueSafe(in id);
+                w.WriteValueSafe(in ok);
             }
         );
     }
@@ -443,12 +438,9 @@ internal sealed class DirectorNet
                     kv.Key,
                     w =>
                     {
-                        int p = Protocol;
-                        w.WriteValueSafe(in p);
-                        int idd = id;
-                        w.WriteValueSafe(in idd);
-                        ulong v = victim;
-                        w.WriteValueSafe(in v);
+                        w.WriteValueSafe(Protocol);
+                        w.WriteValueSafe(in id);
+                        w.WriteValueSafe(in victim);
                     }
                 );
             }
@@ -468,8 +460,7 @@ internal sealed class DirectorNet
     private static void WriteRed(FastBufferWriter w, ulong victim, byte kind, float presence, float flicker, bool dark)
     {
         // Layout read back by OnRed: protocol, victim, kind, presence, flicker, dark.
-        int p = Protocol;
-        w.WriteValueSafe(in p);
+        w.WriteValueSafe(Protocol);
         w.WriteValueSafe(in victim);
         w.WriteValueSafe(in kind);
         w.WriteValueSafe(in presence);
@@ -641,20 +632,13 @@ internal sealed class DirectorNet
             w =>
             {
                 // Order must match what OnReport reads.
-                int p = Protocol;
-                w.WriteValueSafe(in p);
-                float m1 = self.Meter;
-                w.WriteValueSafe(in m1);
-                float g = self.Growth;
-                w.WriteValueSafe(in g);
-                bool a = self.Alone;
-                w.WriteValueSafe(in a);
-                bool b = self.Busy;
-                w.WriteValueSafe(in b);
-                bool ru = self.Running;
-                w.WriteValueSafe(in ru);
-                bool i = self.Isolated;
-                w.WriteValueSafe(in i);
+                w.WriteValueSafe(Protocol);
+                w.WriteValueSafe(in self.Meter);
+                w.WriteValueSafe(in self.Growth);
+                w.WriteValueSafe(in self.Alone);
+                w.WriteValueSafe(in self.Busy);
+                w.WriteValueSafe(in self.Running);
+                w.WriteValueSafe(in self.Isolated);
             }
         );
     }
@@ -848,16 +832,11 @@ internal sealed class DirectorNet
             best.ClientId,
             w =>
             {
-                int p = Protocol;
-                w.WriteValueSafe(in p);
-                int id = _awaitId;
-                w.WriteValueSafe(in id);
-                int t = tier;
-                w.WriteValueSafe(in t);
-                int pl = plan;
-                w.WriteValueSafe(in pl);
-                bool tm = team;
-                w.WriteValueSafe(in tm);
+                w.WriteValueSafe(Protocol);
+                w.WriteValueSafe(in _awaitId);
+                w.WriteValueSafe(in tier);
+                w.WriteValueSafe(in plan);
+                w.WriteValueSafe(in team);
             }
         );
     }
