@@ -1524,8 +1524,8 @@ public class DoorGaslight : MonoBehaviour
                 Mathf.Max(0.05f, way.Thickness - trim * 2f));
             // Must run after position, rotation and scale are set, because the UVs are computed
             // from the corners' world positions.
-            var meshname = MakeSlabMesh(wallObj.transform, way, out string wallInfo);
-            wallObj.AddComponent<MeshFilter>().sharedMesh = meshname;
+            var mesh = MakeSlabMesh(wallObj.transform, way, out string wallInfo);
+            wallObj.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = wallObj.AddComponent<MeshRenderer>();
             // Submesh 0 gets the near side's material, submesh 1 (the far face) the other
             // side's, falling back on each other and finally on a plain material.
@@ -1536,7 +1536,7 @@ public class DoorGaslight : MonoBehaviour
             // A unit box collider matches the unit mesh through the object's scale.
             box.size = Vector3.one;
             door.Wall = wallObj;
-            door.WallMesh = meshname;
+            door.WallMesh = mesh;
             door.WallCollider = box;
             // Starts off so a player standing in the doorway is not caught inside; SolidifyWall
             // turns it on later.
