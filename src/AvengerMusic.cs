@@ -61,7 +61,7 @@ namespace ParanoiaMod
         {
             // A tone that winds through a whole number of cycles per loop, so the
             // seam cannot click
-            return (float)Math.Sin(TwoPi * ((cycles * i) % n) / (double)n);
+            return (float)Math.Sin(TwoPi * ((cycles * i) % n) / n);
         }
 
         /// <summary>

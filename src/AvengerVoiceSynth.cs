@@ -1157,7 +1157,7 @@ namespace ParanoiaMod
                 {
                     // 8x gain clipped at ±0.9, a hard overdrive.
                     for (int i = 0; i < m; i++)
-                        frame[i] = (float)Math.Max(-0.9f, Math.Min(0.9f, frame[i] * 8f));
+                        frame[i] = Math.Max(-0.9f, Math.Min(0.9f, frame[i] * 8f));
                 }
                 Array.Copy(frame, 0, y, s, m);
                 last = frame;
@@ -1253,7 +1253,7 @@ namespace ParanoiaMod
                 outp.Add(x[i]);
             for (int k = 0; k < rep; k++)
             {
-                float gain = 0.7f + 0.3f * k / (float)Math.Max(1, rep - 1);
+                float gain = 0.7f + 0.3f * k / Math.Max(1, rep - 1);
                 for (int i = clean; i < clean + snip && i < x.Length; i++)
                     outp.Add(x[i] * gain);
             }
