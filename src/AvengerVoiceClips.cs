@@ -391,7 +391,7 @@ internal static class AvengerVoiceClips
         // Scales the caller's array in place: sample 0 becomes 0 and sample 48 is halved.
         for (int i = 0; i < fade; i++) data[i] *= i / (float)fade;
         // Mono, 24000 Hz, not streamed, so the whole array must be set at once.
-        var clip = AudioClip.Create(name, n, 1, 24000, false);
+        var clip = AudioClip.Create(name, n, 1, AvengerVoiceSynth.Rate, false);
         clip.SetData(data, 0);
         clip.hideFlags = HideFlags.HideAndDontSave; // do not clutter the scene listing
         return clip;
@@ -400,7 +400,7 @@ internal static class AvengerVoiceClips
     /// <summary>No fade: the breathing loop is gapless, end meets start.</summary>
     private static AudioClip MakeLoop(string name, float[] data)
     {
-        var clip = AudioClip.Create(name, data.Length, 1, 24000, false);
+        var clip = AudioClip.Create(name, data.Length, 1, AvengerVoiceSynth.Rate, false);
         clip.SetData(data, 0);
         clip.hideFlags = HideFlags.HideAndDontSave;
         return clip;

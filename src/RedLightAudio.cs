@@ -230,7 +230,7 @@ namespace ParanoiaMod
         {
             // In 4 s every component completes whole cycles: 160, 166, 332 and 4960, and the swell
             // 2. The loop has no seam. Peak is at most 1.05 * 0.85 ≈ 0.89.
-            const int n = 44100 * 4;
+            const int n = SampleRate * 4;
             var data = new float[n];
             for (int i = 0; i < n; i++)
             {
