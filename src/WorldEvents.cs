@@ -22,7 +22,7 @@ using UnityEngine.UI;
 namespace ParanoiaMod
 {
     /// <summary>
-    /// §3.5b world events: things that happen in the world itself, without a ghost in front of you. Global ones
+    /// World events: things that happen in the world itself, without a ghost in front of you. Global ones
     /// come with a victim variant (stronger for the victim, faint for everyone else); local ones play for you alone.
     /// </summary>
     internal sealed class WorldEvents : MonoBehaviour
@@ -191,7 +191,7 @@ namespace ParanoiaMod
             finally { RestoreLights(); _routine = null; _wrapDone = true; }
         }
 
-        // ------------------------------------------------------------------ §3.5b blink
+        // ------------------------------------------------------------------ blink
         private IEnumerator BlinkRoutine(PlayerControllerB local)
         {
             // CollectLights must run first: CollectDimLights reads the _anims and _lights it
@@ -283,7 +283,7 @@ namespace ParanoiaMod
             _dimLights.Clear(); _dimBase.Clear();
         }
 
-        // ------------------------------------------------------------------ §3.5b lighting
+        // ------------------------------------------------------------------ lighting
         /// <summary>Collects the facility's lights. Ceiling lamps are driven by Animators with an "on" bool (with what each was set to);
         /// when there are fewer than five of those, the plain lights under the dungeon's root are taken as well.</summary>
         private void CollectLights()
@@ -362,7 +362,7 @@ namespace ParanoiaMod
             SetLights(true);
         }
 
-        // ------------------------------------------------------------------ §3.5b heartbeat
+        // ------------------------------------------------------------------ heartbeat
         private IEnumerator HeartbeatRoutine(bool victim)
         {
             // Eight beats; speed runs from 0 to 1 as i / 7, raising the volume from 60% to 100% of
@@ -391,7 +391,7 @@ namespace ParanoiaMod
             yield return new WaitForSeconds(1.5f);
         }
 
-        // ------------------------------------------------------------------ §3.5b door nobody is near
+        // ------------------------------------------------------------------ door nobody is near
         /// <summary>The nearest closed door 3-14 m away, roughly ahead of you.</summary>
         private static Component FindKnockDoor(PlayerControllerB local)
         {
@@ -443,7 +443,7 @@ namespace ParanoiaMod
             yield return new WaitForSeconds(2f);
         }
 
-        // ------------------------------------------------------------------ §3.5b fake HUD
+        // ------------------------------------------------------------------ fake HUD
         /// <summary>Half the time a believable warning tip; otherwise the clock shows an hour earlier for five seconds. Both show to you alone.</summary>
         private IEnumerator FakeHudRoutine()
         {
@@ -497,7 +497,7 @@ namespace ParanoiaMod
             return ((((h - 1 + hours) % 12) + 12) % 12 + 1) + text.Substring(p);
         }
 
-        // ------------------------------------------------------------------ §3.5b breath / pipe whoosh
+        // ------------------------------------------------------------------ breath / pipe whoosh
         /// <summary>A long breath near you - the sound pack's breath loop when it is loaded, the synthesized vent whoosh otherwise - with pipe ticks now and then in the ship; inside the facility the lights pulse with it.</summary>
         private IEnumerator BreathRoutine(PlayerControllerB local, bool victim)
         {
@@ -545,7 +545,7 @@ namespace ParanoiaMod
             StopDimming();
         }
 
-        // ------------------------------------------------------------------ §3.5b groan / distant thump
+        // ------------------------------------------------------------------ groan / distant thump
         private IEnumerator GroanRoutine(PlayerControllerB local, bool victim)
         {
             bool inside = local.isInsideFactory;
@@ -575,7 +575,7 @@ namespace ParanoiaMod
             yield return new WaitForSeconds(2f);
         }
 
-        // ------------------------------------------------------------------ §3.5b gulp
+        // ------------------------------------------------------------------ gulp
         private IEnumerator GulpRoutine(PlayerControllerB local, bool victim)
         {
             bool inside = local.isInsideFactory;
@@ -614,7 +614,7 @@ namespace ParanoiaMod
             yield return new WaitForSeconds(2.5f);
         }
 
-        // ------------------------------------------------------------------ §3.5b a friend's body
+        // ------------------------------------------------------------------ a friend's body
         /// <summary>Picks the farthest living teammate (more than 40 m away, or anyone while testing) and a flat, free spot 3-7 m behind you, out of sight.</summary>
         private bool PlanFriendBody(PlayerControllerB local)
         {
@@ -929,7 +929,7 @@ namespace ParanoiaMod
             UnityEngine.Object.Destroy(go, 120f);
         }
 
-        // ------------------------------------------------------------------ §3.5b lights that go out one by one
+        // ------------------------------------------------------------------ lights that go out one by one
         /// <summary>Lit ceiling lamps 4-28 m ahead of you, within about 56 degrees of where you look and at roughly your height, farthest first.</summary>
         private List<Animator> ChainLamps(PlayerControllerB local)
         {
@@ -987,7 +987,7 @@ namespace ParanoiaMod
             yield return new WaitForSeconds(1f);
         }
 
-        // ------------------------------------------------------------------ §3.5b light around the corner
+        // ------------------------------------------------------------------ light around the corner
         private GameObject _foreign;
         /// <summary>
         /// The plan from PlanForeignLight: where the light starts, the wall point it shines at, and
@@ -1080,7 +1080,7 @@ namespace ParanoiaMod
             _foreign = null;
         }
 
-        // ------------------------------------------------------------------ §3.5b item nearby that has moved
+        // ------------------------------------------------------------------ item nearby that has moved
         private static GrabbableObject FindItemToMove(PlayerControllerB local)
         {
             // The view heading, flattened.
